@@ -171,7 +171,7 @@ namespace URS_PU_Verify_N
                     new Claim("CGWNAME",query4.First().CGWNAME),
                     new Claim("CLOCKCODE",""),
                     new Claim("BZ",E("zy.*" + strPassword + "sc20210423.*")),
-                    new Claim("CJOB",  (query1.First().IGWID == 100000001 && query.First().IGWID ==100000001)   ? query3.First().CJOB == null ? "" : query3.First().CJOB.ToString() : (query.First().IGWID == 100000001  ?   "" : (query1.First().IGWID!=100000001?(query3?.Count() > 0 ?   query3.First().CJOB.ToString() : "" ):  ""))  
+                    new Claim("CJOB",  (query1.First().IGWID == 100000001 && query.First().IGWID ==100000001)   ? query3?.First().CJOB == null ? "" : query3.First().CJOB.ToString() : (query.First().IGWID == 100000001  ?   "" : (query1.First().IGWID!=100000001?(query3?.Count() > 0 ?   query3.First().CJOB?.ToString() ?? "" : "" ):  ""))  
                     ),
                 };
                 var tokens = CreateTokens(claims);
@@ -279,7 +279,7 @@ namespace URS_PU_Verify_N
                     new Claim("CGWNAME",query4.First().CGWNAME),
                     new Claim("CLOCKCODE",""),
                     new Claim("BZ",E("zy.*" + query.First().CPASS + "sc20210423.*")),
-                    new Claim("CJOB",  (query1.First().IGWID == 100000001 && query.First().IGWID ==100000001)   ? query3.First().CJOB == null ? "" : query3.First().CJOB.ToString() : (query.First().IGWID == 100000001  ?   "" : (query1.First().IGWID!=100000001?(query3?.Count() > 0 ?   query3.First().CJOB.ToString() : "" ):  ""))  
+                    new Claim("CJOB",  (query1.First().IGWID == 100000001 && query.First().IGWID ==100000001)   ? query3?.First().CJOB == null ? "" : query3.First().CJOB.ToString() : (query.First().IGWID == 100000001  ?   "" : (query1.First().IGWID!=100000001?(query3?.Count() > 0 ?   query3.First().CJOB?.ToString() ?? "" : "" ):  ""))  
                     )
                 };
             var tokens = CreateTokens(claims);

@@ -23,13 +23,15 @@ namespace URS_PU_Verify_N.Tests
         {
             var company = new PB_COMPANY { IACCID = 1, CCPNAME = "示范公司-总部" };
             SYS_BASE Base(int istid) => new SYS_BASE { ISTID = istid, IACCID = 1, ICPID = 2, IZGS = 1, CSTCODE = "S" + istid, CSTNAME = "职员" + istid, PB_COMPANY = company };
-            var bases = new[] { Base(1), Base(2), Base(5) };
+            var bases = new[] { Base(1), Base(2), Base(5), Base(6), Base(7) };
             var staffs = new[]
             {
                 new PB_STAFF { ISTID = 1, ISTEACHER = 1, IGWID = TeacherGw, SYS_BASE = bases[0] },
                 new PB_STAFF { ISTID = 2, ISTEACHER = 0, IGWID = 8, SYS_BASE = bases[1] },
                 new PB_STAFF { ISTID = 4, ISTEACHER = 0, IGWID = 8 },
                 new PB_STAFF { ISTID = 5, ISTEACHER = 1, IGWID = TeacherGw, SYS_BASE = bases[2] },
+                new PB_STAFF { ISTID = 6, ISTEACHER = 0, IGWID = TeacherGw, SYS_BASE = bases[3] },
+                new PB_STAFF { ISTID = 7, ISTEACHER = 1, IGWID = 8, SYS_BASE = bases[4] },
             };
             PB_OPERATOR Oper(int id, string code, int istid, int igwid) => new PB_OPERATOR { IOPERID = id, COPERCODE = code, COPERNAME = code + "名", CPASS = "pw", ISTID = istid, IOPERTYPE = 2, IGWID = igwid, BDELETE = "N", PB_STAFF = staffs.FirstOrDefault(s => s.ISTID == istid) };
             var services = new ServiceCollection();
@@ -39,14 +41,15 @@ namespace URS_PU_Verify_N.Tests
                 o.AccessTokenExpiresMinutes = 30; o.RefreshTokenExpiresMinutes = 600; o.SecurityKey = SecurityKey;
             });
             void Rows<T, TKey>(params T[] rows) => services.AddSingleton<IRepository<T, TKey>>(new InMemoryRepository<T, TKey>(rows));
-            Rows<PB_OPERATOR, int>(Oper(11, "T01", 1, TeacherGw), Oper(12, "A01", 2, 8), Oper(13, "NOSTAFF", 3, 8), Oper(14, "NOBASE", 4, 8), Oper(15, "NOJB", 5, TeacherGw));
+            Rows<PB_OPERATOR, int>(Oper(11, "T01", 1, TeacherGw), Oper(12, "A01", 2, 8), Oper(13, "NOSTAFF", 3, 8), Oper(14, "NOBASE", 4, 8), Oper(15, "NOJB", 5, TeacherGw), Oper(16, "A02", 6, TeacherGw), Oper(17, "T02", 7, 8));
             Rows<PB_STAFF, int>(staffs);
             Rows<SYS_BASE, int>(bases);
-            Rows<SYS_INFOJB, int>(new SYS_INFOJB { ISTID = 1, CJOB = "讲师" });
+            Rows<SYS_INFOJB, int>(new SYS_INFOJB { ISTID = 1, CJOB = "讲师" }, new SYS_INFOJB { ISTID = 7 });
             Rows<PB_GW, int>(new PB_GW { IGWID = TeacherGw, CGWCODE = "JS", CGWNAME = "教师" }, new PB_GW { IGWID = 8, CGWCODE = "XZ", CGWNAME = "行政" });
             Rows<PB_COMPANY, int>(company);
             Rows<PB_OALogin, string>(new PB_OALogin { ticket = "tk-11", IOPERID = 11 }, new PB_OALogin { ticket = "tk-12", IOPERID = 12 },
-                new PB_OALogin { ticket = "tk-13", IOPERID = 13 }, new PB_OALogin { ticket = "tk-14", IOPERID = 14 }, new PB_OALogin { ticket = "tk-15", IOPERID = 15 });
+                new PB_OALogin { ticket = "tk-13", IOPERID = 13 }, new PB_OALogin { ticket = "tk-14", IOPERID = 14 }, new PB_OALogin { ticket = "tk-15", IOPERID = 15 },
+                new PB_OALogin { ticket = "tk-16", IOPERID = 16 }, new PB_OALogin { ticket = "tk-17", IOPERID = 17 });
             Rows<PB_WEBLOGINCHECK, string>();
             services.AddTransient<IJWTService, JWTService>();
             return services.BuildServiceProvider().GetRequiredService<IJWTService>();
@@ -105,16 +108,20 @@ namespace URS_PU_Verify_N.Tests
         }
 
         [Fact]
-        public async Task NonTeacher_SignsInWithAnEmptyJob()
+        public async Task NonTeacherAndTeacherWithoutJob_SignInWithAnEmptyJob()
         {
             var service = Build();
-            var login = await service.Login("A01", "pw");
-            var oaLogin = await service.OALogin("A01", "tk-12");
+            // a non-teacher, a non-teacher on the teachers' post, a teacher whose SYS_INFOJB row has no CJOB
+            foreach (var (code, ticket) in new[] { ("A01", "tk-12"), ("A02", "tk-16"), ("T02", "tk-17") })
+            {
+                var login = await service.Login(code, "pw");
+                var oaLogin = await service.OALogin(code, ticket);
 
-            Assert.Equal(200, login.code);
-            Assert.Equal("", Claim(login.data.AccessToken, "CJOB"));
-            Assert.Equal(200, oaLogin.code);
-            Assert.Equal("", Claim(oaLogin.data.AccessToken, "CJOB"));
+                Assert.Equal(200, login.code);
+                Assert.Equal("", Claim(login.data.AccessToken, "CJOB"));
+                Assert.Equal(200, oaLogin.code);
+                Assert.Equal("", Claim(oaLogin.data.AccessToken, "CJOB"));
+            }
         }
 
         [Fact]

@@ -548,13 +548,13 @@ namespace URS_PU_Verify_N
             string erg = ""; 
             try
             {
-                byte[] b_Key = {
+                byte[] b_IV = {
                                   1, 2,
                                   3, 4,
                                   5, 6,
                                   7, 8
                               };
-                byte[] b_IV = {
+                byte[] b_Key = {
                                  8, 7,
                                  6, 5,
                                  4, 3,
@@ -563,7 +563,7 @@ namespace URS_PU_Verify_N
                 byte[] inputByteArray = System.Text.Encoding.UTF8.GetBytes(strOrg);
                 DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(b_IV, b_Key), System.Security.Cryptography.CryptoStreamMode.Write);
+                CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(b_Key, b_IV), System.Security.Cryptography.CryptoStreamMode.Write);
                 cs.Write(inputByteArray, 0, inputByteArray.Length);
                 cs.FlushFinalBlock();
                 erg = Convert.ToBase64String(ms.ToArray());
@@ -583,13 +583,13 @@ namespace URS_PU_Verify_N
             string dec = "";
             try
             {
-                byte[] b_Key = {
+                byte[] b_IV = {
                                    1, 2,
                                    3, 4,
                                    5, 6,
                                    7, 8
                                };
-                byte[] b_IV = {
+                byte[] b_Key = {
                                   8, 7,
                                   6, 5,
                                   4, 3,
@@ -598,7 +598,7 @@ namespace URS_PU_Verify_N
                 byte[] inputByteArray = System.Convert.FromBase64String(strEncrypted);
                 DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(b_IV, b_Key), System.Security.Cryptography.CryptoStreamMode.Write);
+                CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(b_Key, b_IV), System.Security.Cryptography.CryptoStreamMode.Write);
                 cs.Write(inputByteArray, 0, inputByteArray.Length);
                 cs.FlushFinalBlock();
                 dec = System.Text.Encoding.UTF8.GetString(ms.ToArray());

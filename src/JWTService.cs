@@ -300,11 +300,9 @@ namespace URS_PU_Verify_N
                 ClockSkew = TimeSpan.Zero
             };
             var bearerheader = "Bearer";
-            var strToken = _strToken.ToString().Substring(bearerheader.Length+1, _strToken.ToString().Length - (bearerheader.Length+1));
+            var strToken = _strToken.Substring(bearerheader.Length+1, _strToken.Length - (bearerheader.Length+1));
             var tokenHandler = new JwtSecurityTokenHandler();
             ClaimsPrincipal principal = tokenHandler.ValidateToken(strToken, validationParameters, out SecurityToken validatedToken);
-            var jwtToken = (JwtSecurityToken)validatedToken;
-            var jwtPayload = jwtToken.Payload.SerializeToJson();
             ApiResult<Token> result = new ApiResult<Token>
             {
              code = 200,
